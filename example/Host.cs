@@ -65,10 +65,12 @@ public static class Host
                 Console.WriteLine($"{button.GetComponentInChildren<TMP_Text>(true).text} ({(button.interactable ? "enabled" : "disabled")})");
             break;
         case "play":
-            if (StartGame(words[1]) && Menu.SelectWorld(words[2]))
+            if (!StartGame(words[1]))
+                break;
+            if (Menu.SelectWorld(words[2]))
                 Menu.OnWorldStart();
             else
-                Console.WriteLine("No such character or world.");
+                Console.WriteLine("No such world.");
             break;
         case "join":
             ServerJoinData server = ParseTarget(words[2]);
@@ -118,7 +120,10 @@ public static class Host
             return false;
         }
         Menu.OnStartGame();
-        return Menu.SelectCharacter(character);
+        if (Menu.SelectCharacter(character))
+            return true;
+        Console.WriteLine("No such character.");
+        return false;
     }
 
     /// <summary>

@@ -87,6 +87,8 @@ namespace BepInEx.Configuration
                 }
                 entry = new ConfigEntry<T>(this, section, key, value);
                 entries[section + "\n" + key] = entry;
+                // Like BepInEx, binding writes the file, so every setting shows in it.
+                Set(section, key, Convert.ToString(value, CultureInfo.InvariantCulture));
             }
             return (ConfigEntry<T>)entry;
         }
