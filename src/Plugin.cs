@@ -15,10 +15,10 @@ namespace RememberPassword
     /// The plug-in that BepInEx loads: it binds the config, picks the password store and joins
     /// ContinueMenu and the password attempts to the game through Harmony.
     /// </summary>
-    [BepInPlugin(Guid, "RememberPassword", "1.0.0")]
+    [BepInPlugin(PluginGuid, "RememberPassword", "1.0.0")]
     public sealed class Plugin : BaseUnityPlugin
     {
-        private const string Guid = "com.example.rememberpassword";
+        private const string PluginGuid = "com.example.rememberpassword";
 
         private static ManualLogSource log;
         private static ContinueMenu continueMenu;
@@ -47,7 +47,7 @@ namespace RememberPassword
                 store = plainStore;
             continueMenu = new ContinueMenu(lastSession, Logger.LogWarning);
 
-            Harmony harmony = new Harmony(Guid);
+            Harmony harmony = new Harmony(PluginGuid);
             Patch(harmony, typeof(FejdStartup), "Start", nameof(AttachMenu));
             Patch(harmony, typeof(FejdStartup), "OnDestroy", nameof(DetachMenu), true);
             Patch(harmony, typeof(Localization), "SetLanguage", nameof(UpdateLabel));
