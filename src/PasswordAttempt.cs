@@ -23,11 +23,13 @@ namespace RememberPassword
             if (HasSavedPassword && !submittedSavedPassword && string.IsNullOrEmpty(password))
             {
                 submittedSavedPassword = true;
+                PasswordToSave = null;
                 return savedPassword;
             }
 
-            if (remember && !string.IsNullOrEmpty(password))
-                PasswordToSave = password;
+            // Only the password sent last may be saved, and only when it is to be remembered.
+            if (!string.IsNullOrEmpty(password))
+                PasswordToSave = remember ? password : null;
             return password;
         }
 

@@ -51,7 +51,7 @@ public class RulesTests
         Assert.Null(attempt.RejectedPassword(false));
         Assert.Equal("saved", attempt.RejectedPassword(true));
         Assert.Equal("", attempt.Submit("", true));
-        Assert.Equal("typed", attempt.PasswordToSave);
+        Assert.Null(attempt.PasswordToSave);
     }
 
     [Fact]
